@@ -130,7 +130,7 @@ internal sealed class MainForm:Form
             
             // Each revision gets its own folder, and the temporary file name is a GUID so it never
             // collides with an existing file.
-            String d=Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData),"ZentaRio","4Leagends",ReleaseConfig.AppId,m.Revision.ToString()),f=Path.Combine(d,"ZentaRio_Emoq_4Leagends.exe"),t=Path.Combine(d,Guid.NewGuid().ToString("N")+".download");
+            String d=Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData),"ZentaRio","4Leagends",ReleaseConfig.AppId,m.Revision.ToString()),f=Path.Combine(d,ReleaseConfig.Exe),t=Path.Combine(d,Guid.NewGuid().ToString("N")+".download");
             Directory.CreateDirectory(d);
             try
             {
